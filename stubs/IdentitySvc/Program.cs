@@ -28,12 +28,13 @@ namespace IdentitySvc
         }
 
         /// <summary>
-        /// Builds the server with all its endpoints; settings (roles) come from appsettings.json
-        /// beside the assembly, and the address from the arguments (--urls).
+        /// Builds the server with all its endpoints; the roles come from its appsettings.json, copied
+        /// beside the assembly as IdentitySvc.appsettings.json, and the address from the arguments (--urls).
         /// </summary>
         public static WebApplication Create(string[] args)
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+            builder.Configuration.AddJsonFile("IdentitySvc.appsettings.json");
             var app = builder.Build();
             var roles = app.Configuration.GetSection("Roles").Get<string[]>() ?? Array.Empty<string>();
             var users = new List<User>();
@@ -86,7 +87,7 @@ namespace IdentitySvc
                         ["EmployeeId"] = data.EmployeeId.ToString(),
                         ["AccessibleCompanyIds"] = string.Join(",", data.AccessibleCompanyIds),
                     };
-                    if (!string.IsNullOrEmpty(data.EmployeeCode))
+                    if (data.EmployeeCode != null)
                     {
                         extraProperties["EmployeeCode"] = data.EmployeeCode;
                     }
@@ -119,7 +120,7 @@ namespace IdentitySvc
                     {
                         return Results.BadRequest();
                     }
-                    user.Roles = body.RoleNames.Distinct().ToList();
+                    user.Roles = body.RoleNames;
                     return Results.NoContent();
                 }
             });
