@@ -145,6 +145,9 @@ namespace Tests
 
             await _service.UpdateRolesForUser(userId, new List<string> { "manager", "admin" });
             Assert.Equal(new[] { "admin", "manager" }, await RoleNamesAsync(userId));
+
+            var refused = await Assert.ThrowsAsync<Exception>(() => _service.GetUserRoles(Guid.NewGuid()));
+            Assert.Contains("Failed to get user roles", refused.Message);
         }
 
         [Fact]

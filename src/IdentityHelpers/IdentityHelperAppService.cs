@@ -215,8 +215,6 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
         // Get roles for the user
         public async Task<ListResultDto<IdentityRoleDto>> GetUserRoles(Guid userId)
         {
-            // The status code is not checked here, so an error body is deserialized as if it were
-            // a role list.
             var accessToken = await _httpContextAccessor.HttpContext.GetTokenAsync("access_token");
             var url = _conf.GetSection("RemoteServices")
                 .GetSection("IdentitySvc")["BaseUrl"];
@@ -237,6 +235,12 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
                 var request = stringBuilder.ToString();
 
                 var response = await client.GetAsync(request);
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new Exception($"Failed to get user roles: {response.ReasonPhrase}");
+                }
+
                 var responseBody = await response.Content.ReadAsStringAsync();
 
                 var options = new JsonSerializerOptions
@@ -355,9 +359,9 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
 
             existingRoles = await GetExistingRoles(roleName);
 
-            // TotalCount counts filter matches, so a name that only partly matches an existing
-            // role still passes this check.
-            if (existingRoles.TotalCount < 1)
+            // The filter also returns roles whose names only contain roleName, so an exact name
+            // match is required.
+            if (!existingRoles.Items.Any(x => x.Name == roleName))
             {
                 throw new BusinessException(message: "Role not found: " + roleName);
             }

@@ -103,7 +103,9 @@ namespace IdentitySvc
                 lock (users)
                 {
                     var user = users.FirstOrDefault(u => u.Id == id);
-                    return user == null ? Results.NotFound() : Results.Json(new { items = user.Roles.Select(r => new { name = r }) });
+                    return user == null
+                        ? Results.NotFound(new { error = new { message = "User not found" } })
+                        : Results.Json(new { items = user.Roles.Select(r => new { name = r }) });
                 }
             });
 
