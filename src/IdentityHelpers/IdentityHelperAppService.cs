@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System;
@@ -25,13 +26,13 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
     public class IdentityHelperAppService : ApplicationService, IIdentityHelperAppService
     {
         private readonly IConfiguration _conf;
-        private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor _httpContextAccessor;
+        private readonly IHttpContextAccessor _httpContextAccessor;
 
         /// <summary>
         /// Needs the current HTTP context to read the caller's access token, so methods must run
         /// inside a request.
         /// </summary>
-        public IdentityHelperAppService(IConfiguration conf, Microsoft.AspNetCore.Http.IHttpContextAccessor httpContextAccessor)
+        public IdentityHelperAppService(IConfiguration conf, IHttpContextAccessor httpContextAccessor)
         {
             _conf = conf;
             _httpContextAccessor = httpContextAccessor;
