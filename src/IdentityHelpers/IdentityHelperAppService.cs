@@ -220,7 +220,7 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
             var url = _conf.GetSection("RemoteServices")
                 .GetSection("IdentitySvc")["BaseUrl"];
 
-            ListResultDto<IdentityRoleDto> roleProperty = new ListResultDto<IdentityRoleDto>();
+            ListResultDto<IdentityRoleDto> userRoles = new ListResultDto<IdentityRoleDto>();
 
             using (HttpClient client = new HttpClient())
             {
@@ -233,9 +233,9 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.Append($"{url}/api/identity/users/{userId}/roles");
 
-                var request = stringBuilder.ToString();
+                var fullUrl = stringBuilder.ToString();
 
-                var response = await client.GetAsync(request);
+                var response = await client.GetAsync(fullUrl);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -249,10 +249,10 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
                     PropertyNameCaseInsensitive = true
                 };
 
-                roleProperty = JsonSerializer.Deserialize<ListResultDto<IdentityRoleDto>>(responseBody, options);
+                userRoles = JsonSerializer.Deserialize<ListResultDto<IdentityRoleDto>>(responseBody, options);
             }
 
-            return roleProperty;
+            return userRoles;
         }
 
         // Get existing roles, can filter by roleName
@@ -284,9 +284,9 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
                     stringBuilder.Append($"Filter={HttpUtility.UrlEncode(roleName)}");
                 }
 
-                var request = stringBuilder.ToString();
+                var fullUrl = stringBuilder.ToString();
 
-                HttpResponseMessage response = await client.GetAsync(request);
+                HttpResponseMessage response = await client.GetAsync(fullUrl);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -327,7 +327,7 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.Append($"{url}/api/identity/users/{userId}/roles");
 
-                var request = stringBuilder.ToString();
+                var fullUrl = stringBuilder.ToString();
 
                 // Build the content as JSON
                 var content = new StringContent(
@@ -336,7 +336,7 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
                     "application/json"
                 );
 
-                HttpResponseMessage response = await client.PutAsync(request, content);
+                HttpResponseMessage response = await client.PutAsync(fullUrl, content);
 
                 if (!response.IsSuccessStatusCode)
                 {
