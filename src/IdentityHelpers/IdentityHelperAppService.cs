@@ -186,25 +186,21 @@ namespace ZENVELIX.Common.Identity.IdentityHelpers
                         {
                             // GetString throws if the value is a JSON array, number or object
                             // rather than a string or null.
-                            var companyIdValue = companyId.GetString();
-                            user.SetProperty("CompanyId", companyIdValue);
+                            user.SetProperty("CompanyId", companyId.GetString());
                         }
                         if (extraProperties.TryGetProperty("EmployeeId", out var employeeId))
                         {
-                            var employeeIdValue = employeeId.GetString();
-                            user.SetProperty("EmployeeId", employeeIdValue);
+                            user.SetProperty("EmployeeId", employeeId.GetString());
                         }
                         if (extraProperties.TryGetProperty("EmployeeCode", out var employeeCode))
                         {
-                            var employeeCodeValue = employeeCode.GetString();
-                            user.SetProperty("EmployeeCode", employeeCodeValue);
+                            user.SetProperty("EmployeeCode", employeeCode.GetString());
                         }
                         if (extraProperties.TryGetProperty("AccessibleCompanyIds", out var accessibleCompanyIds))
                         {
                             // AccessibleCompanyIds is read as a single string, so an array value
                             // here would throw.
-                            var accessibleCompanyIdsValue = accessibleCompanyIds.GetString();
-                            user.SetProperty("AccessibleCompanyIds", accessibleCompanyIdsValue);
+                            user.SetProperty("AccessibleCompanyIds", accessibleCompanyIds.GetString());
                         }
                     }
                 }
